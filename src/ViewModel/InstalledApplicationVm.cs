@@ -426,6 +426,14 @@ namespace Cyvenix.V3.UniLoader.ViewModel
                 FilesCount = allFiles.Count() + 1;
                 FilesDownloadCount++;
 
+                //保存本地化文件
+                var tempFolder = Path.GetDirectoryName(TempPath);
+                if (Directory.Exists(TempPath))
+                {
+                    Directory.Delete(TempPath, true);
+                }
+                CopyLocal(tempFolder);
+
                 for (; allFiles.Any(); )
                 {
                     try
@@ -444,6 +452,8 @@ namespace Cyvenix.V3.UniLoader.ViewModel
                 }
 
                 mainStep = "完成后";
+                //恢复本地化文件
+                RestoreLocal(tempFolder);
                 if (!Directory.Exists(WorkPath))
                 {
                     Directory.CreateDirectory(WorkPath);
@@ -611,8 +621,9 @@ namespace Cyvenix.V3.UniLoader.ViewModel
                        (_openCommand =
                         new FastCommand(() =>
                         {
-
-                            return;
+                            var shortcut = XmlElement.XPathSelectElement("./Shortcut/*");
+                            Process.Start(Path.Combine(WorkPath, (string)shortcut.Attribute("Target")));
+                            FreshRuning();
                         }, () => !IsDownloading && !IsRuning));
             }
         }

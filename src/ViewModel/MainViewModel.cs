@@ -58,6 +58,10 @@ namespace Cyvenix.V3.UniLoader.ViewModel
                 item.FreshLocal();
             }
             Applications = applications;
+            if (_runingTimers != null)
+            {
+                _runingTimers.ForEach(a => a.Dispose());
+            }
             _runingTimers = applications.Select(a => new Timer(a.FreshRuning, null, 3000, 3000)).ToList();
         }
     }

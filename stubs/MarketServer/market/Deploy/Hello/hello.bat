@@ -1,0 +1,3 @@
+@echo off
+type "%~dp0Config\greeting.txt"
+pause
