@@ -342,7 +342,7 @@ namespace Cyvenix.V3.UniLoader.ViewModel
             {
                 try
                 {
-                    return a.MainModule.FileName.StartsWith(WorkPath);
+                    return a.MainModule.FileName.StartsWith(WorkPath + Path.DirectorySeparatorChar);
                 }
                 catch (Exception)
                 {
@@ -434,6 +434,7 @@ namespace Cyvenix.V3.UniLoader.ViewModel
                 }
                 CopyLocal(tempFolder);
 
+                var failures = 0;
                 for (; allFiles.Any(); )
                 {
                     try
@@ -445,9 +446,15 @@ namespace Cyvenix.V3.UniLoader.ViewModel
                         MarketApi.DownloadFile(DownloadUrl, FolderName, fileInfo.Item1, fileInfo.Item2, Path.Combine(WorkPath, fileInfo.Item1), fileInfo.Item3);
                         FilesDownloadCount++;
                         allFiles.Remove(fileInfo);
+                        failures = 0;
                     }
                     catch (Exception ex)
                     {
+                        //连续失败3次时放弃下载
+                        if (++failures >= 3)
+                        {
+                            throw;
+                        }
                     }
                 }
 
@@ -535,7 +542,7 @@ namespace Cyvenix.V3.UniLoader.ViewModel
             {
                 try
                 {
-                    return a.MainModule.FileName.StartsWith(WorkPath);
+                    return a.MainModule.FileName.StartsWith(WorkPath + Path.DirectorySeparatorChar);
                 }
                 catch (Exception)
                 {
@@ -545,8 +552,9 @@ namespace Cyvenix.V3.UniLoader.ViewModel
             foreach (var item in processes)
             {
                 item.CloseMainWindow();
-                item.Close();
 
+                //最多等待10秒
+                var waiting = Stopwatch.StartNew();
                 do
                 {
                     Thread.Sleep(100);
@@ -564,7 +572,8 @@ namespace Cyvenix.V3.UniLoader.ViewModel
                         break;
                     }
                 }
-                while (true);
+                while (waiting.Elapsed < new TimeSpan(0, 0, 10));
+                item.Close();
             }
             return true;
         }

@@ -162,8 +162,14 @@ namespace Cyvenix.V3.UniLoader.Tests
         public void ClearDeletesTheFolderAndShortcuts()
         {
             var app = Install("Clr");
+            // A copy of the shell under the folder, which takes a second to exit once asked to close.
+            var shell = WorkFile("Clr", "bin/sh");
+            File.Copy("/bin/sh", shell);
+            var running = Process.Start(shell, "-c \"trap 'sleep 1; exit' TERM; while :; do sleep 0.1; done\"");
 
             app.Clear();
+
+            Assert.True(running.HasExited);
 
             Assert.False(Directory.Exists(app.WorkPath));
             Assert.All(Shortcuts("Clr"), shortcut => Assert.False(File.Exists(shortcut)));
@@ -183,16 +189,25 @@ namespace Cyvenix.V3.UniLoader.Tests
         }
 
         [Fact]
-        public void BrokenUpdaterReadsAsNotInstalledAndAMissingMarketFolderIsADownloadError()
+        public void BrokenUpdaterReadsAsNotInstalledAndAMissingMarketFolderOrFileIsADownloadError()
         {
             File.WriteAllText(WorkFile("Ghost", "updater.xml"), "<Application Version=");
+            MarketFile("Gone", "a.txt", "a");
 
-            var app = Load(Application("Ghost", "1.0.0.0")).Single();
-            Assert.False(app.IsInstalled);
-            RunDownload(app, app.Install);
-
-            Assert.NotNull(app.DownloadError);
-            Assert.False(app.IsInstalled);
+            var apps = Load(Application("Ghost", "1.0.0.0"), Application("Gone", "1.0.0.0"));
+            Assert.False(apps[0].IsInstalled);
+            // Gone's files leave the market once they are listed.
+            apps[1].PropertyChanged += (sender, args) =>
+            {
+                if (args.PropertyName == "FilesCount" && apps[1].FilesCount > 1)
+                    Directory.Delete(Path.Combine(_market, "Deploy", "Gone"), true);
+            };
+            foreach (var app in apps)
+            {
+                RunDownload(app, app.Install);
+                Assert.NotNull(app.DownloadError);
+                Assert.False(app.IsInstalled);
+            }
         }
 
         [Fact]
