@@ -30,9 +30,11 @@ namespace Cyvenix.V3.UniLoader.ViewModel
         {
             get
             {
-                var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Updates\Microsoft .NET Framework 4 Extended\KB2468871");
-                var wowKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\wow6432node\Microsoft\Updates\Microsoft .NET Framework 4 Extended\KB2468871");
-                return (key != null && key.GetValue("ThisVersionInstalled", null) as string == "Y") || (wowKey != null && wowKey.GetValue("ThisVersionInstalled", null) as string == "Y");
+                using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Updates\Microsoft .NET Framework 4 Extended\KB2468871"))
+                using (var wowKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\wow6432node\Microsoft\Updates\Microsoft .NET Framework 4 Extended\KB2468871"))
+                {
+                    return (key != null && key.GetValue("ThisVersionInstalled", null) as string == "Y") || (wowKey != null && wowKey.GetValue("ThisVersionInstalled", null) as string == "Y");
+                }
             }
 
         }
@@ -79,7 +81,7 @@ namespace Cyvenix.V3.UniLoader.ViewModel
                 var webClient = new WebClient();
                 webClient.DownloadProgressChanged += DownloadProgressChanged;
                 webClient.DownloadFileCompleted += downloadCompleted;
-                webClient.DownloadFileAsync(new Uri("http://downloads.example/d/" + FileName + ".exe"), _localPathTemp);
+                webClient.DownloadFileAsync(new Uri("https://downloads.example/d/" + FileName + ".exe"), _localPathTemp);
             }
             else
             {
@@ -89,6 +91,7 @@ namespace Cyvenix.V3.UniLoader.ViewModel
 
         void downloadCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
             if (e.Error != null)
             {
                 if (File.Exists(_localPathTemp))
@@ -125,8 +128,10 @@ namespace Cyvenix.V3.UniLoader.ViewModel
         {
             const string command = " /norestart /passive /showfinalerror";
             var startInfo = new ProcessStartInfo(LocalPath) { Arguments = command };
-            var process = Process.Start(startInfo);
-            process.WaitForExit();
+            using (var process = Process.Start(startInfo))
+            {
+                process.WaitForExit();
+            }
         }
 
 
