@@ -354,37 +354,37 @@ namespace Cyvenix.V3.UniLoader.ViewModel
         public void CopyLocal(string targetPath)
         {
             var list = new List<string>();
-            var q1 = XmlElement.XPathSelectElements("./Localize/File")
+            var localizeFiles = XmlElement.XPathSelectElements("./Localize/File")
                 .Select(a => Path.Combine(WorkPath, (string)a.Attribute("Path")))
                 .Where(File.Exists);
-            var q2 = XmlElement.XPathSelectElements("./Localize/Directory")
+            var localizeDirectoryFiles = XmlElement.XPathSelectElements("./Localize/Directory")
                  .Select(a => Path.Combine(WorkPath, (string)a.Attribute("Path")))
                  .Where(Directory.Exists)
                  .SelectMany(FileHelper.GetFileList).Select(a => a.Key);
 
-            list.AddRange(q1);
-            list.AddRange(q2);
+            list.AddRange(localizeFiles);
+            list.AddRange(localizeDirectoryFiles);
 
             targetPath = Path.Combine(targetPath, FolderName);
             foreach (var item in list)
             {
-                var s1 = Path.Combine(targetPath, item.Substring(WorkPath.Length + 1));
-                var s2 = Path.GetDirectoryName(s1);
-                if (!Directory.Exists(s2))
+                var targetFileFullName = Path.Combine(targetPath, item.Substring(WorkPath.Length + 1));
+                var targetDirectoryName = Path.GetDirectoryName(targetFileFullName);
+                if (!Directory.Exists(targetDirectoryName))
                 {
-                    Directory.CreateDirectory(s2);
+                    Directory.CreateDirectory(targetDirectoryName);
                 }
-                File.Copy(item, s1, true);
+                File.Copy(item, targetFileFullName, true);
             }
         }
 
         public void RestoreLocal(string sourcePath)
         {
-            var sourcePath2 = Path.Combine(sourcePath, FolderName);
-            var qqqq = FileHelper.GetFileList(sourcePath2).Keys;
-            foreach (var sourceFileFullName in qqqq)
+            var sourceFolder = Path.Combine(sourcePath, FolderName);
+            var sourceFiles = FileHelper.GetFileList(sourceFolder).Keys;
+            foreach (var sourceFileFullName in sourceFiles)
             {
-                var targetFileFullName = Path.Combine(WorkPath, sourceFileFullName.Substring(sourcePath2.Length + 1));
+                var targetFileFullName = Path.Combine(WorkPath, sourceFileFullName.Substring(sourceFolder.Length + 1));
                 var targetDirectoryName = Path.GetDirectoryName(targetFileFullName);
                 if (!Directory.Exists(targetDirectoryName))
                 {
@@ -491,18 +491,18 @@ namespace Cyvenix.V3.UniLoader.ViewModel
             //创建快捷方式
             foreach (var item in XmlElement.XPathSelectElements("./Shortcut/Desktop"))
             {
-                var soure = Path.Combine(WorkPath, (string)item.Attribute("Target"));
+                var target = Path.Combine(WorkPath, (string)item.Attribute("Target"));
                 var name = (string)item.Attribute("Name");
                 var desc = (string)item.Attribute("Description");
-                ShortcutHelper.CreateDesktopShortcut(name, soure, desc);
+                ShortcutHelper.CreateDesktopShortcut(name, target, desc);
             }
             foreach (var item in XmlElement.XPathSelectElements("./Shortcut/Program"))
             {
-                var soure = Path.Combine(WorkPath, (string)item.Attribute("Target"));
+                var target = Path.Combine(WorkPath, (string)item.Attribute("Target"));
                 var name = (string)item.Attribute("Name");
-                var family = (string)item.Attribute("Folder");
+                var folder = (string)item.Attribute("Folder");
                 var desc = (string)item.Attribute("Description");
-                ShortcutHelper.CreateProgramsShortcut(name, soure, family, desc);
+                ShortcutHelper.CreateProgramsShortcut(name, target, folder, desc);
             }
         }
         public void StartService()
@@ -637,17 +637,17 @@ namespace Cyvenix.V3.UniLoader.ViewModel
             }
         }
 
-        private FastCommand _downLoadCommand;
+        private FastCommand _installCommand;
         public FastCommand InstallCommand
         {
             get
             {
-                return _downLoadCommand ??
-                       (_downLoadCommand =
+                return _installCommand ??
+                       (_installCommand =
                         new FastCommand(() =>
                         {
-                            var a = MessageBox.Show(string.Format("您确认要安装\"{0}\"吗?", Name), "提示", MessageBoxButtons.OKCancel);
-                            if (a == DialogResult.Cancel)
+                            var result = MessageBox.Show(string.Format("您确认要安装\"{0}\"吗?", Name), "提示", MessageBoxButtons.OKCancel);
+                            if (result == DialogResult.Cancel)
                             {
                                 return;
                             }
@@ -666,8 +666,8 @@ namespace Cyvenix.V3.UniLoader.ViewModel
                        (_updateCommand =
                         new FastCommand(() =>
                         {
-                            var a = MessageBox.Show(string.Format("您确认要更新\"{0}\"吗?", Name), "提示", MessageBoxButtons.OKCancel);
-                            if (a == DialogResult.Cancel)
+                            var result = MessageBox.Show(string.Format("您确认要更新\"{0}\"吗?", Name), "提示", MessageBoxButtons.OKCancel);
+                            if (result == DialogResult.Cancel)
                             {
                                 return;
                             }
@@ -686,8 +686,8 @@ namespace Cyvenix.V3.UniLoader.ViewModel
                        (_clearCommand =
                         new FastCommand(() =>
                         {
-                            var a = MessageBox.Show(string.Format("您确认要卸载\"{0}\"吗?", Name), "提示", MessageBoxButtons.OKCancel);
-                            if (a == DialogResult.Cancel)
+                            var result = MessageBox.Show(string.Format("您确认要卸载\"{0}\"吗?", Name), "提示", MessageBoxButtons.OKCancel);
+                            if (result == DialogResult.Cancel)
                             {
                                 return;
                             }
