@@ -401,11 +401,11 @@ namespace Cyvenix.V3.UniLoader.ViewModel
             ClearCommand.CanExecute(null);
         }
 
-        public void DownloadAnsy()
+        public void DownloadAsync()
         {
             var task = new Task(DownloadThreadStart);
             task.Start();
-            task.ContinueWith(task1 => Dispatcher.BeginInvoke(new System.Action(FreshCommands)));
+            task.ContinueWith(task1 => Dispatcher.BeginInvoke(new Action(FreshCommands)));
         }
 
         public void DownloadThreadStart()
@@ -585,13 +585,13 @@ namespace Cyvenix.V3.UniLoader.ViewModel
             {
                 Directory.CreateDirectory(WorkPath);
             }
-            DownloadAnsy();
+            DownloadAsync();
         }
 
         public void Update()
         {
             Close();
-            DownloadAnsy();
+            DownloadAsync();
         }
 
         public void Clear()
