@@ -1,10 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.Windows;
-using System.IO.Pipes;
 using Cyvenix.V3.UniLoader.Properties;
 using System.Threading;
-using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using System.Reflection;
 
@@ -35,10 +33,10 @@ namespace Cyvenix.V3.UniLoader
 
         void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs args)
         {
-            args.Dispatcher.Invoke((Action)(() =>
+            args.Dispatcher.Invoke(() =>
             {
                 MessageBox.Show(string.Format("系统发生错误.{0}",args.Exception.Message), "错误");
-            }));
+            });
             // Marking the exception handled keeps the app running after the message.
             args.Handled = true;
         }
@@ -48,11 +46,11 @@ namespace Cyvenix.V3.UniLoader
         {
             try
             {
-                bool aIsNewInstance = false;
+                bool isNewInstance = false;
                 // The mutex is held for the whole run and is released in App_Exit. A second copy
                 // finds it already owned and shuts down.
-                _singleMutex = new Mutex(true, "BelbeFen", out aIsNewInstance);
-                if (!aIsNewInstance)
+                _singleMutex = new Mutex(true, "BelbeFen", out isNewInstance);
+                if (!isNewInstance)
                 {
                     MessageBox.Show("云铺应户市场已经启动.");
                     this.Shutdown();
@@ -60,11 +58,11 @@ namespace Cyvenix.V3.UniLoader
                 }
 
 
-                var config = System.Xml.Linq.XDocument.Load(
+                var config = XDocument.Load(
                     string.Format("{0}/Deploy/Installer.xml", Settings.Default.MainServerUrl));
 
                 Version version = Version.Parse((string)config.Root.Attribute("Version"));
-                Version thisVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+                Version thisVersion = Assembly.GetExecutingAssembly().GetName().Version;
 
                 // The Yes/No dialog appears only when the server's version is newer.
                 if ((thisVersion.CompareTo(version) < 0) &&
@@ -91,7 +89,7 @@ namespace Cyvenix.V3.UniLoader
             {
                 // Load or parse failures land here, and startup still continues to the main
                 // window.
-                MessageBox.Show(string.Format("系统发生错误,请检查你的机构号或网络."), "错误"); 
+                MessageBox.Show("系统发生错误,请检查你的机构号或网络.", "错误"); 
             }
            
         }

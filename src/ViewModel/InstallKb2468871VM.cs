@@ -18,7 +18,7 @@ namespace Cyvenix.V3.UniLoader.ViewModel
         {
             get
             {
-                return Path.Combine(System.IO.Path.GetTempPath(), FileName + ".exe");
+                return Path.Combine(Path.GetTempPath(), FileName + ".exe");
             }
         }
 

@@ -120,7 +120,7 @@ namespace Cyvenix.V3.UniLoader.ViewModel
         {
             get
             {
-                return _workPath ?? (_workPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, FolderName)));
+                return _workPath ?? (_workPath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, FolderName)));
             }
         }
 
@@ -140,7 +140,7 @@ namespace Cyvenix.V3.UniLoader.ViewModel
         {
             get
             {
-                return _localUpdaterFilePath ?? (_localUpdaterFilePath = System.IO.Path.Combine(WorkPath, "updater.xml"));
+                return _localUpdaterFilePath ?? (_localUpdaterFilePath = Path.Combine(WorkPath, "updater.xml"));
             }
         }
 
@@ -448,7 +448,7 @@ namespace Cyvenix.V3.UniLoader.ViewModel
                         allFiles.Remove(fileInfo);
                         failures = 0;
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         //连续失败3次时放弃下载
                         if (++failures >= 3)
